@@ -16,6 +16,11 @@ namespace SeldeBex
         public string AppSecret { get; set; }
         public string AccessToken { get; set; }
         public string CallbackUrl { get; set; }
+        /// <summary>
+        /// API与上传API的基地址，默认为微博自己的
+        /// </summary>
+        public string ApiBaseUrl { get; set; } = "https://api.weibo.com";
+        public string UploadApiBaseUrl { get; set; } = "https://upload.api.weibo.com";
 
         readonly System.Globalization.CultureInfo _ic = System.Globalization.CultureInfo.InvariantCulture;
 
@@ -40,7 +45,7 @@ namespace SeldeBex
         /// <returns></returns>
         public async Task<AccessTokenMetadata> ReadAccessTokenByAuthorizationCodeAsync(string authorizationCode)
         {
-            return await Swap.GetMetadataViaHttpPostAsync<AccessTokenMetadata>("https://api.weibo.com/oauth2/access_token",
+            return await Swap.GetMetadataViaHttpPostAsync<AccessTokenMetadata>(ApiBaseUrl + "/oauth2/access_token",
                 "client_id", AppKey,
                 "client_secret", AppSecret,
                 "grant_type", "authorization_code",
@@ -58,7 +63,7 @@ namespace SeldeBex
             {
                 return new TokenInfoMetadata { ErrorMessage = "Token is null" };
             }
-            return await Swap.GetMetadataViaHttpPostAsync<TokenInfoMetadata>("https://api.weibo.com/oauth2/get_token_info",
+            return await Swap.GetMetadataViaHttpPostAsync<TokenInfoMetadata>(ApiBaseUrl + "/oauth2/get_token_info",
                 "access_token", AccessToken);
         }
 
@@ -68,7 +73,7 @@ namespace SeldeBex
         /// <returns></returns>
         public string GetAuthorizeUrl()
         {
-            return string.Format("{0}?client_id={1}&redirect_uri={2}&response_type=code", "https://api.weibo.com/oauth2/authorize", AppKey, CallbackUrl);
+            return string.Format("{0}?client_id={1}&redirect_uri={2}&response_type=code", ApiBaseUrl + "/oauth2/authorize", AppKey, CallbackUrl);
         }
 
         /// <summary>
@@ -78,7 +83,7 @@ namespace SeldeBex
         /// <returns></returns>
         public async Task<UserMetadata> UserReadInfoByUid(string uid)
         {
-            return await Swap.GetMetadataViaHttpGetAsync<UserMetadata>("https://api.weibo.com/2/users/show.json",
+            return await Swap.GetMetadataViaHttpGetAsync<UserMetadata>(ApiBaseUrl + "/2/users/show.json",
                 "access_token", AccessToken,
                 "uid", uid);
         }
@@ -94,17 +99,17 @@ namespace SeldeBex
             switch (type)
             {
                 case TimelineType.Friends:
-                    url = "https://api.weibo.com/2/statuses/friends_timeline.json";
+                    url = ApiBaseUrl + "/2/statuses/friends_timeline.json";
                     break;
                 case TimelineType.Public:
-                    url = "https://api.weibo.com/2/statuses/public_timeline.json";
+                    url = ApiBaseUrl + "/2/statuses/public_timeline.json";
                     sinceId = null;
                     maxId = null;
                     page = null;
                     feature = null;
                     break;
                 default:
-                    url = "https://api.weibo.com/2/statuses/friends_timeline.json";
+                    url = ApiBaseUrl + "/2/statuses/friends_timeline.json";
                     break;
             }
             return await Swap.GetMetadataViaHttpGetAsync<StatusCollectionMetadata>(url,
@@ -126,7 +131,7 @@ namespace SeldeBex
         {
             if (imgPath == null)
             {
-                return await Swap.GetMetadataViaHttpPostAsync<StatusMetadata>("https://api.weibo.com/2/statuses/update.json",
+                return await Swap.GetMetadataViaHttpPostAsync<StatusMetadata>(ApiBaseUrl + "/2/statuses/update.json",
                 "access_token", AccessToken,
                 "status", postText);
             }
@@ -145,7 +150,7 @@ namespace SeldeBex
                 var array = new object[] { "access_token", AccessToken,
                                            "status", Swap.UrlEncode(postText),
                                             "pic", fileBase64 };
-                var task = await Swap.GetMetadataViaHttpPostAsync<StatusMetadata>("https://upload.api.weibo.com/2/statuses/upload.json",
+                var task = await Swap.GetMetadataViaHttpPostComplexAsync<StatusMetadata>(UploadApiBaseUrl + "/2/statuses/upload.json",
                     array);
                 return task;
             }
@@ -161,7 +166,8 @@ namespace SeldeBex
         /// <param name="page"></param>
         public async Task<CommentCollectionMetadata> CommentsReadById(long id, long? sinceId, long? maxId, int? count, int? page)
         {
-            return await Swap.GetMetadataViaHttpGetAsync<CommentCollectionMetadata>("https://api.weibo.com/2/comments/show.json",
+            return await Swap.GetMetadataViaHttpGetAsync<CommentCollectionMetadata>(ApiBaseUrl + "/2/comments/show.json",
+                "access_token", AccessToken,
                 "id", id,
                 "since_id", sinceId,
                 "max_id", maxId,
@@ -176,7 +182,7 @@ namespace SeldeBex
         /// <returns></returns>
         public async Task<StatusMetadata> FavouriteAddAsync(string id)
         {
-            return await Swap.GetMetadataViaHttpPostAsync<StatusMetadata>("https://api.weibo.com/2/favorites/create.json",
+            return await Swap.GetMetadataViaHttpPostAsync<StatusMetadata>(ApiBaseUrl + "/2/favorites/create.json",
                 "access_token", AccessToken,
                 "id", id);
         }
@@ -187,7 +193,7 @@ namespace SeldeBex
         /// <param name="id"></param>
         public async Task<StatusMetadata> FavouriteDeleteAsync(string id)
         {
-            return await Swap.GetMetadataViaHttpPostAsync<StatusMetadata>("https://api.weibo.com/2/favorites/destroy.json",
+            return await Swap.GetMetadataViaHttpPostAsync<StatusMetadata>(ApiBaseUrl + "/2/favorites/destroy.json",
                 "access_token", AccessToken,
                 "id", id);
         }
@@ -202,7 +208,7 @@ namespace SeldeBex
         {
             try
             {
-                var json = await Swap.HttpGetWeiboJsonAsync("https://api.weibo.com/2/emotions.json",
+                var json = await Swap.HttpGetWeiboJsonAsync(ApiBaseUrl + "/2/emotions.json",
                     "access_token", AccessToken,
                     "type", type,
                     "language", lang);

@@ -112,7 +112,6 @@ namespace SeldeBex
         public static async Task<string> PostWeiboJsonComplexAsync(string api, params object[] paras)
         {
             if (paras.Count() % 2 != 0) throw new Exception("paras error");
-            string url = string.Empty;
             var frament = new MultipartFormDataContent();
             for (int i = 0; i < paras.Count() / 2; i++)
             {
@@ -120,7 +119,11 @@ namespace SeldeBex
                 {
                     continue;
                 }
-                url += string.Format("{2}{0}={1}", paras[i * 2], paras[i * 2 + 1], i > 0 ? "&" : "?");
+                // 值按ISO-8859-1还原成字节(FileEncodeAsync得到的图片串即文件本身)，pic作为文件部分
+                var name = paras[i * 2].ToString();
+                var content = new ByteArrayContent(Encoding.GetEncoding("iso-8859-1").GetBytes(paras[i * 2 + 1].ToString()));
+                if (name == "pic") frament.Add(content, name, name);
+                else frament.Add(content, name);
             }
             using (var http = new HttpClient())
             {
@@ -139,7 +142,7 @@ namespace SeldeBex
         {
             try
             {
-                string str = await HttpPostWeiboJsonAsync(api, paras);
+                string str = await PostWeiboJsonComplexAsync(api, paras);
                 var obj = JsonConvert.DeserializeObject<T>(str);
                 return obj;
             }
