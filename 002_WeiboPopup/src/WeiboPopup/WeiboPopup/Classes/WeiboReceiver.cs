@@ -39,10 +39,10 @@ namespace WeiboPopup.Classes
             if (!tokenInfo.IsSuccess)
             {
                 if (new WeiboAuthWindow(Client).ShowDialog() != true) return;
-                App.Settings.Save();
                 Client.AccessToken = App.Settings.WeiboAccessToken;
                 tokenInfo = await Client.VerifyAccessTokenValidAsync();
                 if (!tokenInfo.IsSuccess) return;
+                App.Settings.Save();
             }
             var user = await Client.UserReadInfoByUid(tokenInfo.Uid);
             if (!user.IsSuccess) return;
