@@ -16,6 +16,7 @@ namespace WeiboPopup.Wpf
         private bool _closeButtonClicked;
         private bool _isShow = true;
         private DateTime _updateTimePoint = DateTime.Now;
+        private SeldeBex.Metadata.StatusMetadata _shownPost;
 
         public PopupWindow()
         {
@@ -36,7 +37,7 @@ namespace WeiboPopup.Wpf
 
         private async void FavorateButtonOnClick(object sender, RoutedEventArgs routedEventArgs)
         {
-            var post = App.WeiboReceiver.WeiboPosts[0];
+            var post = _shownPost;
             var repost = await App.WeiboReceiver.Client.FavouriteAddAsync(post.Id);
             if (repost.IsSuccess) ChangeFavIconState(true);
         }
@@ -108,6 +109,7 @@ namespace WeiboPopup.Wpf
         public void ShowAPost(SeldeBex.Metadata.StatusMetadata post)
         {
             ChangeFavIconState(false);
+            _shownPost = post;
             UserNameTextBlock.Text = post.User.ScreenName;
             if (!string.IsNullOrEmpty(post.User.ProfileImageUrl))
                 UserHeadImage.Source = new BitmapImage(new Uri(post.User.ProfileImageUrl, UriKind.RelativeOrAbsolute));

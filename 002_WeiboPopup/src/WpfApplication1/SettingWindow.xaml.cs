@@ -64,6 +64,13 @@ namespace WeiboPopup.Wpf
             LeftTopRadio.Checked += (sender, args) => App.Settings.PopupWindowPosition = PopupWindowPositionEnum.LeftTop;
             RightTopRadio.Checked += (sender, args) => App.Settings.PopupWindowPosition = PopupWindowPositionEnum.RightTop;
             RightBottonRadio.Checked += (sender, args) => App.Settings.PopupWindowPosition = PopupWindowPositionEnum.RightBottom;
+            Loaded += async (sender, args) =>
+                           {
+                               var release = await new Updater().CheckAsync();
+                               if (release?.NetVersion == null || release.NetVersion <= Classes.Paths.ApppVersion) return;
+                               UpdateButtonText.Text = $"更新到 {release.NetVersion}";
+                               UpdateButtonUriAction.Path = release.UpdateUrl;
+                           };
         }
 
         private void WeiboReceiverOnLogonStateChanged(object o, LogonEventArgs args)

@@ -50,6 +50,7 @@ namespace WeiboPopup
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            DebugAid.StartUpInfomation();
             Settings = new Settings();
             Settings.TryLoad();
             TrayIcon = new TrayIcon();
