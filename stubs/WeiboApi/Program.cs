@@ -166,8 +166,8 @@ public class Call(HttpRequest req, IFormCollection form)
     /// <summary>Newest first: since_id (newer than), max_id (no newer than), count and page.</summary>
     public IEnumerable<T> Page<T>(IEnumerable<T> items, Func<T, long> id)
     {
-        long count = Long("count") ?? 20, page = Long("page") ?? 1;
-        return items.Where(item => id(item) > (Long("since_id") ?? 0) && id(item) <= (Long("max_id") ?? long.MaxValue))
+        long sinceId = Long("since_id") ?? 0, maxId = Long("max_id") ?? long.MaxValue, count = Long("count") ?? 20, page = Long("page") ?? 1;
+        return items.Where(item => id(item) > sinceId && id(item) <= maxId)
             .OrderByDescending(id).Skip((int)((page - 1) * count)).Take((int)count);
     }
 }
