@@ -97,14 +97,14 @@ public static class WeiboApiServer
             return new JsonArray(state.Emotions.Where(e => e.Type == type)
                 .Select(e => new JsonObject { ["phrase"] = e.Phrase, ["type"] = e.Type, ["url"] = e.Url }).ToArray());
         });
-        // 上传的图片：thumbnail、bmiddle、large 三种尺寸都给原图
+        // 上传的图片：thumbnail、large 两种尺寸都给原图
         app.MapGet("/{size}/{name}", (string size, string name) =>
         {
             var picture = name.Split('-');
             lock (state)
             {
                 var status = state.Statuses.FirstOrDefault(s => s.Id.ToString() == picture[0]);
-                return size is "thumbnail" or "bmiddle" or "large" && status != null && picture.Length == 2
+                return size is "thumbnail" or "large" && status != null && picture.Length == 2
                     && int.TryParse(picture[1], out var i) && i >= 0 && i < status.Pictures.Count
                     ? Results.Bytes(status.Pictures[i], "image/jpeg")
                     : Results.NotFound();
@@ -195,7 +195,7 @@ public class WeiboState
         if (!_codes.Remove(code, out var uid)) throw new WeiboError(21325, "invalid_grant");
         var token = Guid.NewGuid().ToString("N");
         _tokens[token] = uid;
-        return new JsonObject { ["access_token"] = token, ["expires_in"] = ExpiresIn, ["remind_in"] = ExpiresIn.ToString(), ["uid"] = uid.ToString() };
+        return new JsonObject { ["access_token"] = token, ["expires_in"] = ExpiresIn, ["uid"] = uid.ToString() };
     }
 
     public long Uid(string token) =>
@@ -234,7 +234,6 @@ public class WeiboState
         if (status.Pictures.Count > 0)
         {
             json["thumbnail_pic"] = $"{call.Host}/thumbnail/{status.Id}-0";
-            json["bmiddle_pic"] = $"{call.Host}/bmiddle/{status.Id}-0";
             json["original_pic"] = $"{call.Host}/large/{status.Id}-0";
         }
         var retweeted = Statuses.FirstOrDefault(s => s.Id == status.RetweetedStatus);
