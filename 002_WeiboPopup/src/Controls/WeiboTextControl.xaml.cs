@@ -37,7 +37,7 @@ namespace WeiboPopup.Controls
         {
             var text = origin;
             text = text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
-            var regex = new Regex(@"(((f|ht){1}tp://)[-a-zA-Z0-9@:%_\+.~#?&//=]+)", RegexOptions.IgnoreCase);
+            var regex = new Regex(@"(((f|ht){1}tp://)(&amp;|[-a-zA-Z0-9@:%_\+.~#?//=])+)", RegexOptions.IgnoreCase);
             var text2 = text;
             var matchlist = new List<string>();
             foreach (var item in regex.Matches(text).Cast<Match>().Where(match => !matchlist.Contains(match.Value)))
