@@ -33,6 +33,12 @@ namespace WeiboPopup.Wpf
                     var token =
                      await
                       _client.ReadAccessTokenByAuthorizationCodeAsync(kv[1]);
+                    if (!token.IsSuccess)
+                    {
+                        MessageBox.Show("登录失败\r\n" + (token.ErrorMessage ?? token.Exception.Message));
+                        DialogResult = false;
+                        return;
+                    }
                     App.Settings.WeiboAccessToken = token.Token;
                     DebugAid.Log(string.Format("{0} {1}", token.Uid, token.ExpiresIn));
                     DialogResult = true;
