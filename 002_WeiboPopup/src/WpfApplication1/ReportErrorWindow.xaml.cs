@@ -55,7 +55,8 @@ namespace WeiboPopup.Wpf
                               {
                                   Host = "smtp.feedback.example",
                                   UseDefaultCredentials = false,
-                                  Credentials = new NetworkCredential("SMTP_USER", "SMTP_PASSWORD"),
+                                  Credentials = new NetworkCredential(Classes.Settings.GetData("SmtpUser", "SMTP_USER"), Classes.Settings.GetData("SmtpPassword", "SMTP_PASSWORD")),
+                                  EnableSsl = true,
                                   DeliveryMethod = SmtpDeliveryMethod.Network,
                                   Timeout = 6000
                               };
