@@ -15,7 +15,7 @@ namespace WeiboPopup.Wpf
     public partial class LargeImageWindow
     {
         private double _zoom = 1;
-        private int _picsi;
+        private int _picIndex;
         private StatusMetadata _status;
         public LargeImageWindow()
         {
@@ -25,15 +25,15 @@ namespace WeiboPopup.Wpf
             Closed += (sender, args) => App.LargeImageWindow = null;
             LeftButton.Click += (sender, args) =>
             {
-                --_picsi;
-                if (_picsi < 0) _picsi = _status.PicUrls.Count - 1;
-                SetImage(_status.PicUrls[_picsi].LargePic);
+                --_picIndex;
+                if (_picIndex < 0) _picIndex = _status.PicUrls.Count - 1;
+                SetImage(_status.PicUrls[_picIndex].LargePic);
             };
             RightButton.Click += (sender, args) =>
             {
-                ++_picsi;
-                if (_picsi >= _status.PicUrls.Count) _picsi = 0;
-                SetImage(_status.PicUrls[_picsi].LargePic);
+                ++_picIndex;
+                if (_picIndex >= _status.PicUrls.Count) _picIndex = 0;
+                SetImage(_status.PicUrls[_picIndex].LargePic);
             };
             InitializeDisplay();
         }
@@ -53,7 +53,7 @@ namespace WeiboPopup.Wpf
             ProgessTextBlock.Visibility = Visibility.Hidden;
             NavigationGrid.Visibility = Visibility.Hidden;
             LargeImage.Source = null;
-            _picsi = 0;
+            _picIndex = 0;
         }
 
         public StatusMetadata Status

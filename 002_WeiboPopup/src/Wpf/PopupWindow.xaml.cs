@@ -37,9 +37,8 @@ namespace WeiboPopup.Wpf
 
         private async void FavorateButtonOnClick(object sender, RoutedEventArgs routedEventArgs)
         {
-            var post = _shownPost;
-            var repost = await App.WeiboReceiver.Client.FavouriteAddAsync(post.Id);
-            if (repost.IsSuccess) ChangeFavIconState(true);
+            var result = await App.WeiboReceiver.Client.FavouriteAddAsync(_shownPost.Id);
+            if (result.IsSuccess) ChangeFavIconState(true);
         }
 
         public void ChangeFavIconState(bool isFav)
@@ -94,14 +93,14 @@ namespace WeiboPopup.Wpf
             }
             else
             {
-                var upost = posts[0];
+                var post = posts[0];
                 if (!_isShow)
                 {
                     PopupStoryboard.Begin();
                     _isShow = true;
                 }
-                ShowAPost(upost);
-                posts.Remove(upost);
+                ShowAPost(post);
+                posts.Remove(post);
                 _updateTimePoint = DateTime.Now + TimeSpan.FromSeconds(App.Settings.PopupFlowTime);
             }
         }
