@@ -31,8 +31,7 @@ namespace SeldeBex
             }
             using (var http = new HttpClient())
             {
-                var ret = await http.GetStringAsync(api + url);
-                return ret;
+                return await http.GetStringAsync(api + url);
             }
         }
         /// <summary>
@@ -47,8 +46,7 @@ namespace SeldeBex
             try
             {
                 string str = await HttpGetWeiboJsonAsync(api, paras);
-                var obj = JsonConvert.DeserializeObject<T>(str);
-                return obj;
+                return JsonConvert.DeserializeObject<T>(str);
             }
             catch(Exception exc)
             {
@@ -93,8 +91,7 @@ namespace SeldeBex
             try
             {
                 string str = await HttpPostWeiboJsonAsync(api, paras);
-                var obj = JsonConvert.DeserializeObject<T>(str);
-                return obj;
+                return JsonConvert.DeserializeObject<T>(str);
             }
             catch (Exception exc)
             {
@@ -128,7 +125,7 @@ namespace SeldeBex
             using (var http = new HttpClient())
             {
                 var response = await http.PostAsync(api, frament);
-                return await (response.Content).ReadAsStringAsync();
+                return await response.Content.ReadAsStringAsync();
             }
         }
         /// <summary>
@@ -143,8 +140,7 @@ namespace SeldeBex
             try
             {
                 string str = await PostWeiboJsonComplexAsync(api, paras);
-                var obj = JsonConvert.DeserializeObject<T>(str);
-                return obj;
+                return JsonConvert.DeserializeObject<T>(str);
             }
             catch (Exception exc)
             {

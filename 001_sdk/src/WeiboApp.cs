@@ -150,9 +150,8 @@ namespace SeldeBex
                 var array = new object[] { "access_token", AccessToken,
                                            "status", Swap.UrlEncode(postText),
                                             "pic", fileBase64 };
-                var task = await Swap.GetMetadataViaHttpPostComplexAsync<StatusMetadata>(UploadApiBaseUrl + "/2/statuses/upload.json",
+                return await Swap.GetMetadataViaHttpPostComplexAsync<StatusMetadata>(UploadApiBaseUrl + "/2/statuses/upload.json",
                     array);
-                return task;
             }
         }
 
